@@ -82,10 +82,11 @@ internal sealed class AccountDialog : Form
             try { result = Create(url, n, p, p2, d, out ok); }
             catch (Exception ex) { result = "Registrierung nicht erreichbar. HTTPS/Server pruefen. (" + ex.Message + ")"; }
             try { BeginInvoke((MethodInvoker)delegate {
-                info.Text = result; info.ForeColor = ok ? Color.LightGreen : Color.OrangeRed;
                 // On success the button stays disabled and secrets are cleared; on failure it is
                 // re-enabled for another try.
                 submit.Enabled = !ok; if (ok) { pass.Clear(); again.Clear(); code.Clear(); submit.Text = "Konto erstellt"; }
+                // Set after the clears, whose validation would otherwise replace the portal's answer.
+                info.Text = result; info.ForeColor = ok ? Color.LightGreen : Color.OrangeRed;
             }); } catch { }
             p = null; p2 = null; d = null;
         });
