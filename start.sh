@@ -12,7 +12,8 @@ cp "$here/stubs/ShadowPatcher.ps1" "$here/stubs/ShadowMt2Launcher.json" "$game/"
 export SHADOWPATCH_SOURCE="${SHADOWPATCH_SOURCE:-$here/stubs/patch}"
 export PATH="$here/stubs:$here/.tools:$PATH"
 pids=()
-trap 'kill "${pids[@]}" 2>/dev/null' EXIT
+ready=$(mktemp -d)
+trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$ready"' EXIT
 if [ -z "${DISPLAY:-}" ]; then
   n=99; while [ -e "/tmp/.X$n-lock" ]; do n=$((n + 1)); done
   Xvfb ":$n" -screen 0 1280x800x24 >/dev/null 2>&1 & pids+=($!)
@@ -20,7 +21,6 @@ if [ -z "${DISPLAY:-}" ]; then
   until [ -S "/tmp/.X11-unix/X$n" ]; do sleep 0.1; done
   echo "launcher on DISPLAY=$DISPLAY"
 fi
-ready=$(mktemp -d)
 python3 "$here/stubs/gameserver.py" "$game/ShadowMt2Launcher.json" > >(tee "$ready/gameserver") 2>&1 & pids+=($!)
 python3 "$here/stubs/portal.py" "$game/ShadowMt2Launcher.json" > >(tee "$ready/portal") 2>&1 & pids+=($!)
 # Each stand-in prints a line once it listens (or why it could not).
