@@ -198,15 +198,18 @@ internal sealed class Launcher : Form
             patcher.OutputDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) { lock (patchOutput) patchOutput.AppendLine(e.Data); LauncherLog.Write("Patcher", e.Data); } };
             patcher.ErrorDataReceived += (s, e) => { if (!string.IsNullOrEmpty(e.Data)) { lock (patchOutput) patchOutput.AppendLine("[stderr] " + e.Data); LauncherLog.Write("Patcher stderr", e.Data); } };
             // Exited fires on a worker thread, so the result is marshalled to the UI thread.
+            // WaitForExit() first lets the asynchronous readers deliver the last output lines.
             // BeginInvoke throws once the form is gone, and that is ignored.
-            patcher.Exited += (s, e) => { try { this.BeginInvoke(new MethodInvoker(delegate { UpdateFinished(); })); } catch { } };
+            patcher.Exited += (s, e) => { try { ((Process)s).WaitForExit(); this.BeginInvoke(new MethodInvoker(delegate { UpdateFinished(); })); } catch { } };
             patcher.Start(); patcher.BeginOutputReadLine(); patcher.BeginErrorReadLine();
         }
-        catch (Exception ex) { Fail("Updateprüfung konnte nicht starten: " + ex.Message); }
+        catch (Exception ex) { patcher = null; Fail("Updateprüfung konnte nicht starten: " + ex.Message); }
     }
     void UpdateFinished()
     {
         if (patcher == null) return;
+        // The patcher may leave its progress file; Tick would otherwise put its last line back.
+        try { if (File.Exists(progressFile)) File.Delete(progressFile); } catch { }
         if (patcher.ExitCode == 0)
         {
             // The patcher leaves this file when it has staged a new launcher executable.

@@ -130,6 +130,8 @@ public class LauncherTests
             Assert.True(GameFolder.Pump(() => play.Enabled, 90), GameFolder.Field<Label>(launcher, "status").Text);
             Assert.Equal("Client-Version " + File.ReadAllText(Path.Combine(source, "client.version")).Trim(), GameFolder.Field<Label>(launcher, "version").Text);
             Assert.Equal(100, GameFolder.Field<ProgressBar>(launcher, "bar").Value);
+            GameFolder.Pump(() => false, 1);
+            Assert.Equal("Client ist aktuell – Updateprüfung abgeschlossen.", GameFolder.Field<Label>(launcher, "status").Text);
 
             play.PerformClick();
             Assert.True(GameFolder.Pump(() => launcher.IsDisposed && File.Exists(GameFolder.File("ShadowMt2GameCore-started.log"))));
@@ -141,10 +143,17 @@ public class LauncherTests
     {
         Environment.SetEnvironmentVariable("SHADOWPATCH_SOURCE", Path.Combine(GameFolder.Root, "no-such-patch-source"));
         File.Copy(Path.Combine(GameFolder.Repo, "stubs", "ShadowPatcher.ps1"), GameFolder.File("ShadowPatcher.ps1"));
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", path.Replace(Path.Combine(GameFolder.Repo, "stubs") + Path.PathSeparator, ""));
         using (var boxes = new DialogCloser())
         using (Launcher launcher = Open())
         {
             var retry = GameFolder.Field<Button>(launcher, "retry");
+            // Without PowerShell the patcher cannot start; Retry then runs it once it is there.
+            Assert.True(GameFolder.Pump(() => retry.Visible));
+            Assert.StartsWith("Updateprüfung konnte nicht starten", GameFolder.Field<Label>(launcher, "status").Text);
+            Environment.SetEnvironmentVariable("PATH", path);
+            retry.PerformClick();
             Assert.True(GameFolder.Pump(() => retry.Visible, 90));
             Assert.True(GameFolder.Pump(() => boxes.Captions.Count > 0));
             Assert.Equal("ShadowMt2 – Updatefehler", boxes.Captions[0]);
