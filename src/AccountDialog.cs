@@ -74,12 +74,12 @@ internal sealed class AccountDialog : Form
     private void Submit(object sender, EventArgs e)
     {
         submit.Enabled = false; info.Text = "Konto wird angelegt...";
-        string n = user.Text.Trim(), p = pass.Text, p2 = again.Text, d = code.Text;
+        string name = user.Text.Trim(), password = pass.Text, passwordAgain = again.Text, deleteCode = code.Text;
         // The network work runs off the UI thread; results return through BeginInvoke, since
         // controls may only be touched on the thread that created them.
         ThreadPool.QueueUserWorkItem(delegate {
             string result; bool ok = false;
-            try { result = Create(url, n, p, p2, d, out ok); }
+            try { result = Create(url, name, password, passwordAgain, deleteCode, out ok); }
             catch (Exception ex) { result = "Registrierung nicht erreichbar. HTTPS/Server pruefen. (" + ex.Message + ")"; }
             try { BeginInvoke((MethodInvoker)delegate {
                 // On success the button stays disabled and secrets are cleared; on failure it is
@@ -88,7 +88,7 @@ internal sealed class AccountDialog : Form
                 // Set after the clears, whose validation would otherwise replace the portal's answer.
                 info.Text = result; info.ForeColor = ok ? Color.LightGreen : Color.OrangeRed;
             }); } catch { }
-            p = null; p2 = null; d = null;
+            password = null; passwordAgain = null; deleteCode = null;
         });
     }
 
@@ -99,8 +99,8 @@ internal sealed class AccountDialog : Form
         html = Regex.Replace(html ?? "", @"<(script|style)\b[^>]*>.*?</\1\s*>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         // If the page has a flash div, only its content is used as the server's message; otherwise
         // the whole page text.
-        Match f = Regex.Match(html, @"<div\b[^>]*class=[\x22\x27]flash[^\x22\x27]*[\x22\x27][^>]*>(.*?)</div>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        string text = f.Success ? f.Groups[1].Value : html;
+        Match flash = Regex.Match(html, @"<div\b[^>]*class=[\x22\x27]flash[^\x22\x27]*[\x22\x27][^>]*>(.*?)</div>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        string text = flash.Success ? flash.Groups[1].Value : html;
         text = Regex.Replace(text, @"<[^>]+>", " ");
         text = WebUtility.HtmlDecode(text);
         return Regex.Replace(text, @"\s+", " ").Trim();
@@ -119,10 +119,10 @@ internal sealed class AccountDialog : Form
         // The language cookie is set before the GET so the form page and any reply are in German.
         cookies.Add(uri, new Cookie("m2lang", "de", "/"));
 
-        HttpWebRequest a = (HttpWebRequest)WebRequest.Create(url);
-        a.Method = "GET"; a.CookieContainer = cookies; a.Timeout = 15000;
+        HttpWebRequest formRequest = (HttpWebRequest)WebRequest.Create(url);
+        formRequest.Method = "GET"; formRequest.CookieContainer = cookies; formRequest.Timeout = 15000;
         string markup;
-        using (HttpWebResponse r = (HttpWebResponse)a.GetResponse())
+        using (HttpWebResponse r = (HttpWebResponse)formRequest.GetResponse())
         using (StreamReader s = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
             markup = s.ReadToEnd();
         // The _csrf input may list name before value or value before name; the two alternatives
@@ -131,8 +131,8 @@ internal sealed class AccountDialog : Form
         if (!csrfMatch.Success) throw new InvalidOperationException("Sicheres Formular fehlt.");
         string csrf = csrfMatch.Groups[1].Success ? csrfMatch.Groups[1].Value : csrfMatch.Groups[2].Value;
 
-        string h = "_csrf=" + Uri.EscapeDataString(csrf) + "&login=" + Uri.EscapeDataString(user) + "&pw=" + Uri.EscapeDataString(pass) + "&pw2=" + Uri.EscapeDataString(pass2) + "&social=" + Uri.EscapeDataString(code);
-        byte[] body = Encoding.UTF8.GetBytes(h);
+        string form = "_csrf=" + Uri.EscapeDataString(csrf) + "&login=" + Uri.EscapeDataString(user) + "&pw=" + Uri.EscapeDataString(pass) + "&pw2=" + Uri.EscapeDataString(pass2) + "&social=" + Uri.EscapeDataString(code);
+        byte[] body = Encoding.UTF8.GetBytes(form);
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Method = "POST"; req.ContentType = "application/x-www-form-urlencoded"; req.CookieContainer = cookies;
         req.Referer = url; req.AllowAutoRedirect = false; req.Timeout = 15000; req.ContentLength = body.Length;
@@ -145,11 +145,12 @@ internal sealed class AccountDialog : Form
                 // as success without reading a body; any other redirect falls through to reading
                 // the body below.
                 if ((int)response.StatusCode >= 300 && (int)response.StatusCode < 400 && loc.Contains("account")) { ok = true; return "Konto erstellt. Du kannst dich sofort anmelden."; }
-                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) h = s.ReadToEnd();
+                string html;
+                using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) html = s.ReadToEnd();
                 // Success is also recognised by a localized confirmation phrase in the page; any
                 // other body is reduced to text and shown as the reason.
-                if (Regex.IsMatch(h, "Dein Konto ist fertig!|Your account is ready!|Twoje konto jest gotowe!|Hesab\\u0131n haz\\u0131r!", RegexOptions.IgnoreCase)) { ok = true; return "Konto erstellt. Du kannst dich sofort anmelden."; }
-                string reason = CleanHtml(h);
+                if (Regex.IsMatch(html, "Dein Konto ist fertig!|Your account is ready!|Twoje konto jest gotowe!|Hesab\\u0131n haz\\u0131r!", RegexOptions.IgnoreCase)) { ok = true; return "Konto erstellt. Du kannst dich sofort anmelden."; }
+                string reason = CleanHtml(html);
                 return string.IsNullOrWhiteSpace(reason) ? "Registrierung fehlgeschlagen. Angaben pruefen." : reason;
             }
         } catch (WebException ex) {
@@ -157,8 +158,7 @@ internal sealed class AccountDialog : Form
                 using (HttpWebResponse response = (HttpWebResponse)ex.Response)
                 using (StreamReader s = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    h = s.ReadToEnd();
-                    string reason = CleanHtml(h);
+                    string reason = CleanHtml(s.ReadToEnd());
                     return string.IsNullOrWhiteSpace(reason) ? "Registrierung fehlgeschlagen. Angaben pruefen." : reason;
                 }
             throw;
