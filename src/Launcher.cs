@@ -277,7 +277,7 @@ internal sealed class Launcher : Form
         // The value is clamped to 0–100, because ProgressBar throws outside Minimum and Maximum.
         // Read errors, for instance while the script is writing the file, are ignored until the
         // next tick.
-        try { if (File.Exists(progressFile)) { var p = new JavaScriptSerializer().Deserialize<Progress>(File.ReadAllText(progressFile)); if (p != null) { bar.Value = Math.Max(0, Math.Min(100, p.percent)); percent.Text = bar.Value + "%"; if (!string.IsNullOrWhiteSpace(p.message)) status.Text = p.message; } } }
+        try { if (File.Exists(progressFile)) { var p = new JavaScriptSerializer().Deserialize<Progress>(File.ReadAllText(progressFile)); if (p != null) { bar.Value = Math.Max(bar.Minimum, Math.Min(bar.Maximum, p.percent)); percent.Text = bar.Value + "%"; if (!string.IsNullOrWhiteSpace(p.message)) status.Text = p.message; } } }
         catch { }
         // The timer runs every 300 ms, so a second divisible by 15 usually sees several ticks.
         // busy lets only one probe through.
