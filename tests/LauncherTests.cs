@@ -145,26 +145,30 @@ public class LauncherTests
         File.Copy(Path.Combine(GameFolder.Repo, "stubs", "ShadowPatcher.ps1"), GameFolder.File("ShadowPatcher.ps1"));
         string path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", path.Replace(Path.Combine(GameFolder.Repo, "stubs") + Path.PathSeparator, ""));
-        using (var boxes = new DialogCloser())
-        using (Launcher launcher = Open())
+        try
         {
-            var retry = GameFolder.Field<Button>(launcher, "retry");
-            // Without PowerShell the patcher cannot start; Retry then runs it once it is there.
-            Assert.True(GameFolder.Pump(() => retry.Visible));
-            Assert.StartsWith("Updateprüfung konnte nicht starten", GameFolder.Field<Label>(launcher, "status").Text);
-            Environment.SetEnvironmentVariable("PATH", path);
-            retry.PerformClick();
-            Assert.True(GameFolder.Pump(() => retry.Visible, 90));
-            Assert.True(GameFolder.Pump(() => boxes.Captions.Count > 0));
-            Assert.Equal("ShadowMt2 – Updatefehler", boxes.Captions[0]);
-            Assert.StartsWith("Update fehlgeschlagen (Exitcode 1)", GameFolder.Field<Label>(launcher, "status").Text);
-            Assert.Contains("Patchquelle nicht gefunden", File.ReadAllText(GameFolder.File("ShadowMt2Launcher-crash.log")));
+            using (var boxes = new DialogCloser())
+            using (Launcher launcher = Open())
+            {
+                var retry = GameFolder.Field<Button>(launcher, "retry");
+                // Without PowerShell the patcher cannot start; Retry then runs it once it is there.
+                Assert.True(GameFolder.Pump(() => retry.Visible));
+                Assert.StartsWith("Updateprüfung konnte nicht starten", GameFolder.Field<Label>(launcher, "status").Text);
+                Environment.SetEnvironmentVariable("PATH", path);
+                retry.PerformClick();
+                Assert.True(GameFolder.Pump(() => retry.Visible, 90));
+                Assert.True(GameFolder.Pump(() => boxes.Captions.Count > 0));
+                Assert.Equal("ShadowMt2 – Updatefehler", boxes.Captions[0]);
+                Assert.StartsWith("Update fehlgeschlagen (Exitcode 1)", GameFolder.Field<Label>(launcher, "status").Text);
+                Assert.Contains("Patchquelle nicht gefunden", File.ReadAllText(GameFolder.File("ShadowMt2Launcher-crash.log")));
 
-            Environment.SetEnvironmentVariable("SHADOWPATCH_SOURCE", Path.Combine(GameFolder.Repo, "stubs", "patch"));
-            retry.PerformClick();
-            Assert.False(retry.Visible);
-            Assert.True(GameFolder.Pump(() => GameFolder.Field<Button>(launcher, "play").Enabled, 90));
+                Environment.SetEnvironmentVariable("SHADOWPATCH_SOURCE", Path.Combine(GameFolder.Repo, "stubs", "patch"));
+                retry.PerformClick();
+                Assert.False(retry.Visible);
+                Assert.True(GameFolder.Pump(() => GameFolder.Field<Button>(launcher, "play").Enabled, 90));
+            }
         }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]
